@@ -501,7 +501,7 @@ namespace FriendsChaos
                         b.RepickAt = Time.time + 20f;
                         return;
                     }
-                    Move(b, victim.transform.position - pos);
+                    Move(b, (Vector2)victim.transform.position - pos);
                     return;
                 }
             }
@@ -515,7 +515,7 @@ namespace FriendsChaos
                 if (f == null || Time.time > b.FollowUntil) b.FollowId = 255;
                 else
                 {
-                    Vector2 d = f.transform.position - pos;
+                    Vector2 d = (Vector2)f.transform.position - pos;
                     if (d.magnitude > 2.3f) Move(b, d); else Stop(b);
                     return;
                 }
