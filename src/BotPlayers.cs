@@ -448,8 +448,7 @@ namespace FriendsChaos
             {
                 // Only the first body within 5.5 units is handled per pass, and every other living
                 // player within 6 units of it gains 0.55 suspicion on that pass. A crew bot then
-                // heads off to report, while an impostor bot returns here on each pass for as long
-                // as the body stays in range.
+                // heads off to report, while an impostor bot goes on with the rest of the pass.
                 foreach (var db in Bodies)
                 {
                     if (Vector2.Distance(pos, db.transform.position) > 5.5f) continue;
@@ -463,9 +462,10 @@ namespace FriendsChaos
                         b.BodyId = db.ParentId;
                         b.ReportAfter = Time.time + UnityEngine.Random.Range(0.5f, 2.2f);
                         b.WaitUntil = Time.time + UnityEngine.Random.Range(0.3f, 0.9f);   // alibi fast, walk soon
+                        return;
                     }
-                    // bodies near an impostor = they're standing there, not reporting
-                    return;
+                    // an impostor walks on, never reporting
+                    break;
                 }
             }
 
