@@ -282,7 +282,7 @@ namespace FriendsChaos
                     messages = new[] { new { role = "user", content = ctx } }
                 });
 
-                var req = new HttpRequestMessage(HttpMethod.Post, "https://api.anthropic.com/v1/messages")
+                var req = new HttpRequestMessage(HttpMethod.Post, Plugin.AnthropicUrl.Value)
                 {
                     Content = new StringContent(body, Encoding.UTF8, "application/json")
                 };

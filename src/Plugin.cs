@@ -22,6 +22,7 @@ namespace FriendsChaos
         public static ConfigEntry<bool>   BotEnabled;
         public static ConfigEntry<string> AnthropicKey;
         public static ConfigEntry<string> AnthropicModel;
+        public static ConfigEntry<string> AnthropicUrl;
         public static ConfigEntry<int>    RoastChance;
         public static ConfigEntry<bool>   SpicyMode;
         public static ConfigEntry<bool>   BotFeuds;
@@ -48,6 +49,7 @@ namespace FriendsChaos
 
             AnthropicKey = Config.Bind("Claude", "AnthropicKey", "", "API key; when set, bots chat through the language model.");
             AnthropicModel = Config.Bind("Claude", "AnthropicModel", "claude-haiku-4-5", "Model id for bot chat.");
+            AnthropicUrl = Config.Bind("Claude", "AnthropicUrl", "https://api.anthropic.com/v1/messages", "Messages endpoint.");
 
             NewColors.Add();
             new Harmony(Id).PatchAll();

@@ -1,7 +1,8 @@
 /*
  * The game stand-in's program. As BepInEx does, it loads each plug-in in BepInEx/plugins under the
  * current folder (the game's folder), whose config is read from BepInEx/config; then it opens a
- * lobby and plays the game from commands on standard input, one a line.
+ * lobby and plays the game from commands on standard input, one a line. A port on the command line
+ * starts the model endpoint's stand-in there.
  */
 using System;
 using System.Globalization;
@@ -12,6 +13,7 @@ using UnityEngine;
 const string Help = "commands: key F6|F7|F8|F9, wait SECONDS, say TEXT, server ADDRESS, start [IMPOSTORS], "
     + "kill NAME, report, vote NAME|skip, end, status, quit";
 
+if (args.Length > 0) ModelEndpoint.Start(int.Parse(args[0]));
 string plugins = Path.Combine("BepInEx", "plugins");
 if (!Directory.Exists(plugins))
 {
