@@ -44,7 +44,7 @@ namespace FriendsChaos
         static readonly string[][] Generic = new[]
         {
             new[] { "{b} you are the worst crewmate I have ever met.", "Says {a}, who walks into walls for fun.", "At least I walk. You just vibe near tasks.", "Vibing is a task, dumbass." },
-            new[] { "{a} is the Impostor. I can smell the lies.", "Bold words from {b} who couldn't find Electrical with a map.", "I found it last round!", "You found a wall and apologised to it." },
+            new[] { "{b} is the Impostor. I can smell the lies.", "Bold words from {a} who couldn't find Electrical with a map.", "I found it last round!", "You found a wall and apologised to it." },
             new[] { "{b}, you stole my task.", "It was my task. You're just bad at sharing.", "I'll vote you out just to feel something.", "Do it, coward." },
         };
 
