@@ -124,11 +124,12 @@ namespace FriendsChaos
 
         static string Fill(string t, Brain b, string who)
         {
-            // {x} and {y} get the same other player's name, so "{x} or {y}" becomes "Sam or Sam".
-            // Falls back to "someone" when RandomOther gives null.
+            // {x} and {y} get two different other players' names. Falls back to "someone" when
+            // RandomOther gives null.
             string other = BotPlayers.RandomOther(b, false) ?? "someone";
+            string second = BotPlayers.RandomOther(b, false, other) ?? "someone";
             return t.Replace("{n}", who).Replace("{x}", other)
-                    .Replace("{room}", b.LastRoom).Replace("{y}", other);
+                    .Replace("{room}", b.LastRoom).Replace("{y}", second);
         }
 
         public static void OnChat(string who, string text, bool fromBot)

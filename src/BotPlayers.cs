@@ -754,10 +754,11 @@ namespace FriendsChaos
             return n != null ? n.PlayerName : "someone";
         }
 
-        public static string RandomOther(Brain b, bool innocentOnly)
+        public static string RandomOther(Brain b, bool innocentOnly, string except = null)
         {
             var pool = PlayerControl.AllPlayerControls.ToArray()
-                .Where(p => p != null && p != b.P && !p.Data.IsDead && (!innocentOnly || !p.Data.Role.IsImpostor)).ToList();
+                .Where(p => p != null && p != b.P && !p.Data.IsDead && (!innocentOnly || !p.Data.Role.IsImpostor)
+                    && p.Data.PlayerName != except).ToList();
             // Returns null when nobody qualifies, and callers then substitute someone or a skip
             // line.
             return pool.Count > 0 ? pool[Rng.Next(pool.Count)].Data.PlayerName : null;
