@@ -168,6 +168,7 @@ public static class Game
         ExileController.Instance = null;
         IntroCutscene.Instance = null;
         foreach (var body in Object.FindObjectsOfType<DeadBody>()) Object.Destroy(body);
+        foreach (var room in ShipStatus.Instance.AllRooms) Object.Destroy(room);
         Object.Destroy(ShipStatus.Instance);
         ShipStatus.Instance = null;
         foreach (var p in PlayerControl.AllPlayerControls.Where(p => p.isDummy).ToList())

@@ -66,7 +66,7 @@ namespace InnerNet
 
         public void Despawn(InnerNetObject objToDespawn)
         {
-            if (objToDespawn is PlayerControl pc) PlayerControl.AllPlayerControls.Remove(pc);
+            if (objToDespawn is PlayerControl pc) { PlayerControl.AllPlayerControls.Remove(pc); Object.Destroy(pc.NetTransform); }
             Object.Destroy(objToDespawn);
         }
     }
