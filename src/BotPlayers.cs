@@ -353,7 +353,7 @@ namespace FriendsChaos
                 if (b.P.Data.IsDead)
                 {
                     // They must not walk around as ghosts or keep running game AI.
-                    b.P.MyPhysics.SetNormalizedVelocity(UnityEngine.Vector2.zero);
+                    b.P.MyPhysics.SetNormalizedVelocity(Vector2.zero);
                     continue;
                 }
                 try { Think(b); } catch (Exception e) { Plugin.Logger.LogWarning("bot think: " + e.Message); }
