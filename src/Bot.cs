@@ -45,7 +45,7 @@ namespace FriendsChaos
         /// Filled by background tasks and drained by Pump on the main thread, so replies never
         /// touch Pending off-thread.
         /// </summary>
-        static readonly ConcurrentQueue<(byte, string)> AiReplies = new ConcurrentQueue<(byte, string)>();
+        static readonly ConcurrentQueue<(byte Id, string Text)> AiReplies = new ConcurrentQueue<(byte Id, string Text)>();
         /// <summary>
         /// nextSend throttles Pump. nextAi allows at most one model request every 2 seconds across
         /// all bots.
@@ -96,7 +96,7 @@ namespace FriendsChaos
 
         public static void Pump()
         {
-            while (AiReplies.TryDequeue(out var r)) Later(r.Item1, r.Item2, 0.2f);
+            while (AiReplies.TryDequeue(out var r)) Later(r.Id, r.Text, 0.2f);
             if (Pending.Count == 0) return;
             // While chat is closed nothing is sent. Messages more than 2 seconds overdue are
             // discarded, while ones still due in the future are kept.
